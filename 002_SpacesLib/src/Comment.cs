@@ -1,0 +1,10 @@
+namespace SpacesLib
+{
+	/// <summary>
+	/// Has no members yet.
+	/// </summary>
+	public class Comment
+	{
+
+	}
+}
