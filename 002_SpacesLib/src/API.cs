@@ -127,7 +127,7 @@ namespace SpacesLib
         /// </summary>
         public async Task<bool> ExecuteAsync(int attempts = 3)
         {
-            LoggingManager.RESTRequest((IRestRequest)Request, (IRestClient)RestClient);
+            LoggingManager.RESTRequest((IRestRequest)Request, RestClient);
 
             int attempt = 1;
             while (true)

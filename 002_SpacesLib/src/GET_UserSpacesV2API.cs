@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using RestSharp;
 
-using SpacesLib.Constants;
-
 namespace SpacesLib
 {
 	/// <summary>

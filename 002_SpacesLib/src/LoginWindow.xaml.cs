@@ -325,7 +325,7 @@ namespace SpacesLib
         /// </summary>
         private async void SamlLoginWindow_LoginComplete(object sender, SamlLoginData e)
         {
-            SamlLogin samlLogin = new SamlLogin(e);
+            SamlLogin samlLogin = new SamlLogin(e, null);
             await samlLogin.Login();
 
             if (samlLogin.IsLoggedIn)
@@ -347,7 +347,7 @@ namespace SpacesLib
             base.OnContentRendered(e);
             WebViewHelper webViewHelper = new WebViewHelper(webView);
 
-            await webViewHelper.InitEnvironment();
+            await webViewHelper.InitEnvironment(false, castleTokenUrl);
         }
 
         private async Task GetCastleTokenAndLogin(string email, string password, int attempts, object sender)

@@ -128,9 +128,7 @@ namespace SpacesLib
 
         private static void Pusher_Error(object sender, PusherException error)
         {
-            // Info is passed error as a second argument, not as a format argument, so "{0}" is
-            // logged as literal text.
-            Logger.Info("Pusher error: \"{0}\"", error);
+            Logger.InfoFormat("Pusher error: \"{0}\"", error);
         }
     }
 }

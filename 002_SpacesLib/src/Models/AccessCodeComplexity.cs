@@ -1,3 +1,5 @@
+using System.Linq;
+
 namespace SpacesLib.Models
 {
     public class AccessCodeComplexity
@@ -10,8 +12,23 @@ namespace SpacesLib.Models
         private bool whiteSpaceRulePassed { get; }
 
         /// <summary>
-        /// True only when all six rules pass; the rule properties have no setter or constructor, so
-        /// as written each stays false.
+        /// Checks the access code against the rules that ErrorMessageHelper.EXCEPTION_ACCESS_CODE
+        /// lists: 8 characters or more, a digit, a lower and an upper case letter, a special
+        /// character, and no white space.
+        /// </summary>
+        public AccessCodeComplexity(string accessCode)
+        {
+            accessCode = accessCode ?? string.Empty;
+            lengthRulePassed = accessCode.Length >= 8;
+            digitalRulePassed = accessCode.Any(char.IsDigit);
+            lowerCharRulePassed = accessCode.Any(char.IsLower);
+            upperCharRulePassed = accessCode.Any(char.IsUpper);
+            specialCharRulePassed = accessCode.Any(c => !char.IsLetterOrDigit(c) && !char.IsWhiteSpace(c));
+            whiteSpaceRulePassed = !accessCode.Any(char.IsWhiteSpace);
+        }
+
+        /// <summary>
+        /// True only when all six rules pass.
         /// </summary>
         public bool IsValid
         {

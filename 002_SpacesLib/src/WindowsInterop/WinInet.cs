@@ -10,6 +10,7 @@ namespace SpacesLib.WindowsInterop
     /// </summary>
     public static class WinInet
     {
+        public const int INTERNET_OPEN_TYPE_PRECONFIG = 0;
         public const int INTERNET_OPEN_TYPE_PROXY = 3;
         public const int INTERNET_OPTION_PROXY = 38;
 
