@@ -19,13 +19,9 @@ namespace SpacesLib.Proxy
         internal static IWebProxy CreateWebProxy(ProxyConfiguration proxyConfiguration)
         {
             IWebProxy proxy;
-            if (!string.IsNullOrEmpty(proxyConfiguration?.Proxy))
+            if (!string.IsNullOrEmpty(proxyConfiguration?.Proxy) || !string.IsNullOrEmpty(proxyConfiguration?.PacFile))
             {
-                proxy = new WebProxy(proxyConfiguration.Proxy);
-            }
-            else if (!string.IsNullOrEmpty(proxyConfiguration?.PacFile))
-            {
-                proxy = new PacFileProxy(proxyConfiguration.PacFile);
+                proxy = new ConfiguredProxy(proxyConfiguration.Proxy, proxyConfiguration.PacFile);
             }
             else
             {
@@ -40,15 +36,18 @@ namespace SpacesLib.Proxy
         }
 
         /// <summary>
-        /// Resolves each address through the PAC script with WinHTTP. Where WinHTTP finds no proxy
-        /// for an address, the request goes direct.
+        /// Sends every request, local ones included, through the proxy address; without one,
+        /// resolves each address through the PAC script with WinHTTP, and where that finds no
+        /// proxy the request goes direct.
         /// </summary>
-        private class PacFileProxy : IWebProxy
+        private class ConfiguredProxy : IWebProxy
         {
+            private readonly string address;
             private readonly string pacFile;
 
-            public PacFileProxy(string pacFile)
+            public ConfiguredProxy(string address, string pacFile)
             {
+                this.address = address;
                 this.pacFile = pacFile;
             }
 
@@ -56,12 +55,12 @@ namespace SpacesLib.Proxy
 
             public Uri GetProxy(Uri destination)
             {
-                string proxy = WinHttp.GetProxyForUrl(pacFile, destination.AbsoluteUri);
+                string proxy = string.IsNullOrEmpty(address) ? WinHttp.GetProxyForUrl(pacFile, destination.AbsoluteUri) : address;
                 if (string.IsNullOrEmpty(proxy))
                 {
                     return destination;
                 }
-                // The script may name several proxies ("a:8080;b:8080"); the first is taken.
+                // A PAC script may name several proxies ("a:8080;b:8080"); the first is taken.
                 proxy = proxy.Split(new[] { ';', ' ' }, StringSplitOptions.RemoveEmptyEntries)[0];
                 return new Uri(proxy.Contains("://") ? proxy : "http://" + proxy);
             }
