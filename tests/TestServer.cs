@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SpacesLib;
+using Xunit;
 
 namespace Express.Tests
 {
@@ -42,6 +47,64 @@ namespace Express.Tests
         }
 
         /// <summary>
+        /// Signs out, if signed in, and clears what a sign-in leaves in SpacesLib's static state.
+        /// </summary>
+        public static async Task SignOutAsync()
+        {
+            if (Session.CurrentSession != null)
+            {
+                await Session.CurrentSession.EndAsync();
+            }
+            Session.userBlocked = Session.twoFactorEnabled = false;
+            Session.organization_id = null;
+        }
+
+        /// <summary>
+        /// Opens a web page as a browser does, fills one field of its form, keeps the form's
+        /// hidden fields, posts it without following the answer and returns where it redirects.
+        /// </summary>
+        public static Uri SubmitForm(string pageUrl, string field, string value)
+        {
+            Uri pageUri;
+            string html;
+            using (var page = WebRequest.Create(pageUrl).GetResponse())
+            using (var reader = new StreamReader(page.GetResponseStream()))
+            {
+                pageUri = page.ResponseUri;
+                html = reader.ReadToEnd();
+            }
+
+            var fields = new Dictionary<string, string>();
+            foreach (Match input in Regex.Matches(html, "<input[^>]*type=\"hidden\"[^>]*>"))
+            {
+                fields[Attribute(input.Value, "name")] = Attribute(input.Value, "value");
+            }
+            fields[field] = value;
+
+            string action = Attribute(Regex.Match(html, "<form[^>]*>").Value, "action");
+            var post = (HttpWebRequest)WebRequest.Create(string.IsNullOrEmpty(action) ? pageUri : new Uri(pageUri, action));
+            post.Method = "POST";
+            post.AllowAutoRedirect = false;
+            post.ContentType = "application/x-www-form-urlencoded";
+            byte[] body = Encoding.UTF8.GetBytes(string.Join("&", fields.Select(f => f.Key + "=" + WebUtility.UrlEncode(f.Value))));
+            using (var stream = post.GetRequestStream())
+            {
+                stream.Write(body, 0, body.Length);
+            }
+            using (var answer = (HttpWebResponse)post.GetResponse())
+            {
+                Assert.Equal(HttpStatusCode.Found, answer.StatusCode);
+                return new Uri(pageUri, answer.Headers[HttpResponseHeader.Location]);
+            }
+        }
+
+        private static string Attribute(string tag, string name)
+        {
+            Match match = Regex.Match(tag, "\\b" + name + "=\"([^\"]*)\"");
+            return match.Success ? WebUtility.HtmlDecode(match.Groups[1].Value) : null;
+        }
+
+        /// <summary>
         /// Calls the server's API with the current session and returns the answer's JSON.
         /// </summary>
         public static JToken Call(string method, string resource, object body = null, string sessionToken = null)
@@ -51,7 +114,8 @@ namespace Express.Tests
                 client.Headers[HttpRequestHeader.Authorization] = sessionToken ?? Session.CurrentSession.SessionToken;
                 client.Headers[HttpRequestHeader.ContentType] = "application/json";
                 client.Encoding = Encoding.UTF8;
-                string answer = client.UploadString(Url + "/api" + resource, method, body == null ? "" : JToken.FromObject(body).ToString());
+                string answer = method == "GET" ? client.DownloadString(Url + "/api" + resource)
+                    : client.UploadString(Url + "/api" + resource, method, body == null ? "" : JToken.FromObject(body).ToString());
                 return string.IsNullOrEmpty(answer) ? null : JToken.Parse(answer);
             }
         }
@@ -62,6 +126,26 @@ namespace Express.Tests
         public static string CreateSpace(string name, string sessionToken = null)
         {
             return (string)Call("POST", "/v1/spaces", new { name, status = "SEND" }, sessionToken)["id"];
+        }
+    }
+
+    /// <summary>
+    /// Base of the tests that use the server: each one ends signed out.
+    /// </summary>
+    public abstract class ServerTest : IAsyncLifetime
+    {
+        public const string Alice = "alice@melbelix.test";
+        public const string Bob = "bob@melbelix.test";
+        public const string Carol = "carol@corp.test";
+
+        public Task InitializeAsync()
+        {
+            return Task.CompletedTask;
+        }
+
+        public virtual Task DisposeAsync()
+        {
+            return TestServer.SignOutAsync();
         }
     }
 }

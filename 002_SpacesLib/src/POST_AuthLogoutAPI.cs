@@ -28,8 +28,9 @@ namespace SpacesLib
 			Request.Method = Method.POST;
 			Request.RequestFormat = DataFormat.Json;
 			// The cookie is taken from SessionToken when this object is built, so a later change
-			// is not sent.
-			Request.AddHeader("Cookie", "sessionId=" + SessionToken);
+			// is not sent. It goes through AddCookie, since RestSharp's cookie container replaces a
+			// Cookie header.
+			Request.AddCookie("sessionId", SessionToken);
 		}
 
 		// PRIVATE METHODS

@@ -326,9 +326,8 @@ namespace SpacesLib
             try
             {
                 var uri = new Uri(url);
-                // Only scheme and host are kept; the port, query and fragment of the URL are
-                // dropped.
-                var baseUrl = string.Format("{0}://{1}", uri.Scheme, uri.Host);
+                // Scheme, host and port are kept; the query and fragment of the URL are dropped.
+                var baseUrl = string.Format("{0}://{1}", uri.Scheme, uri.Authority);
                 return await GetAuthedUrlForUrlAsync(baseUrl, uri.AbsolutePath);
             }
             catch (Exception e)

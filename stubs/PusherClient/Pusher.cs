@@ -2,6 +2,7 @@
 // SpacesLib.Notifications calls, speaking Pusher's wire protocol over a ClientWebSocket.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -33,6 +34,12 @@ namespace PusherClient
         }
 
         public string Name { get; }
+
+        /// <summary>
+        /// An unsubscribed channel stays in Pusher.Channels, so callers may unsubscribe while they
+        /// walk that collection; it is not subscribed again on reconnect.
+        /// </summary>
+        internal bool IsSubscribed { get; set; }
 
         public void Unsubscribe()
         {
@@ -118,6 +125,7 @@ namespace PusherClient
                     channel = new Channel(this, channelName);
                     Channels[channelName] = channel;
                 }
+                channel.IsSubscribed = true;
             }
 
             if (connected)
@@ -131,7 +139,7 @@ namespace PusherClient
         {
             lock (Channels)
             {
-                Channels.Remove(channelName);
+                Channels[channelName].IsSubscribed = false;
             }
 
             if (connected)
@@ -187,7 +195,7 @@ namespace PusherClient
                 List<string> channelNames;
                 lock (Channels)
                 {
-                    channelNames = new List<string>(Channels.Keys);
+                    channelNames = Channels.Values.Where(channel => channel.IsSubscribed).Select(channel => channel.Name).ToList();
                 }
                 foreach (string channelName in channelNames)
                 {
