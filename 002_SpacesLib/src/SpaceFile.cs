@@ -60,6 +60,7 @@ namespace SpacesLib
         }
 
         public bool Abort = false;
+        [field: NonSerialized]
         public event EventHandler<TransferredBytesEventArgs> TransferredBytes;
 
         /// <summary>

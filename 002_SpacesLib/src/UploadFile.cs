@@ -50,6 +50,7 @@ namespace SpacesLib
             get { return bytesUploaded; }
         }
         public bool ShouldAbort { set; get; }
+        [field: NonSerialized]
         public event EventHandler<TransferredBytesEventArgs> TransferredBytes;
         /// <summary>
         /// Created lazily and then kept, so every chunk of one upload, and a resume after

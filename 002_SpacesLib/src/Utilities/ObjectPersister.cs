@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using log4net;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace SpacesLib.Utilities
 {
@@ -11,6 +12,22 @@ namespace SpacesLib.Utilities
     public class ObjectPersister
     {
         static readonly ILog Logger = LogManager.GetLogger(typeof(ObjectPersister));
+
+        /// <summary>
+        /// Saves [Serializable] objects as binary serialization does: by their fields, private ones
+        /// included and [NonSerialized] ones (events) left out, created without running a
+        /// constructor and then passed to their [OnDeserialized] methods. Type names are written
+        /// where an object's type differs from the declared one, so the items of a list of an
+        /// abstract or base type load back as their own types.
+        /// </summary>
+        static JsonSerializer CreateSerializer()
+        {
+            return JsonSerializer.Create(new JsonSerializerSettings
+            {
+                TypeNameHandling = TypeNameHandling.Auto,
+                ContractResolver = new DefaultContractResolver { IgnoreSerializableAttribute = false }
+            });
+        }
 
         /// <summary>
         /// Write an object to a file (overwriting existing file if necessary).
@@ -31,7 +48,7 @@ namespace SpacesLib.Utilities
                 using (FileStream stream = File.OpenWrite(tempFile))
                 using (StreamWriter writer = new StreamWriter(stream))
                 {
-                    JsonSerializer serializer = new JsonSerializer();
+                    JsonSerializer serializer = CreateSerializer();
                     serializer.Serialize(writer, objectToSerialize);
                 }
 
@@ -69,7 +86,7 @@ namespace SpacesLib.Utilities
                         {
                             using (StreamReader reader = new StreamReader(stream))
                             {
-                                JsonSerializer serializer = new JsonSerializer();
+                                JsonSerializer serializer = CreateSerializer();
                                 result = (T)serializer.Deserialize(reader, typeof(T));
                             }
                         }
