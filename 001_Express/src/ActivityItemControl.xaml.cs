@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using log4net;
 using SpacesLib;
-using SpacesLib.ShareResponse;
+using static SpacesLib.ShareResponse;
 using VelraTix.Transfer;
 using Express.Models;
 

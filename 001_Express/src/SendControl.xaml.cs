@@ -9,7 +9,6 @@ using VelraTix;
 using VelraTix.Transfer;
 using SpacesLib;
 using System.Linq;
-using Microsoft.WindowsAPICodePack.Shell;
 using SpacesLib.Utilities;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Core;
@@ -136,7 +135,7 @@ namespace Express
 			}
 
 			// A missing plan is treated like the free plan, which cannot zip.
-			if (Session.Plan == null || Session.Plan.PlanLevel <= Plan.PlanLevels.Free)
+			if (Session.Plan == null || Session.Plan.PlanLevel <= Plan.PlanLevels.Lite)
 			{
 				chkZip.IsChecked = false;
 				chkZip.IsEnabled = false;
@@ -251,7 +250,7 @@ namespace Express
 			}
 
 			// a free user who has not verified may not exceed the recipients allowed before verification
-			if (Session.Plan.PlanLevel == Plan.PlanLevels.Free && !Session.CurrentSession.User.Verified && 
+			if (Session.Plan.PlanLevel == Plan.PlanLevels.Lite && !Session.CurrentSession.User.Verified && 
 				Session.CurrentSession.Quotas.SharesBeforeVerify > 0 && sendEmailAddresses.Count > Session.CurrentSession.Quotas.SharesBeforeVerify)
 			{
 				MessageBox.Show(string.Format("Sending files to more than {0} recipients requires verification.", Session.CurrentSession.Quotas.SharesBeforeVerify), "Please verify your email address before continuing", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -411,15 +410,15 @@ namespace Express
 
 			// form a SendBatch (Forward if there's a space to forward)
 			SendBatch send = new SendBatch(
-				spaceId: SpaceToForward != null ? SpaceToForward.SpaceId : null,
+				spaceIdToForward: SpaceToForward != null ? SpaceToForward.SpaceId : null,
 				subject: this.txtSubject.Text, 
-				body: this.txtMessage.Text, 
+				message: this.txtMessage.Text, 
 				recipients: sendEmailAddresses, 
 				files: fileListToSend, 
-				expiryDate: expiryDate, 
+				expiresAt: expiryDate, 
 				accessCode: this.pswAccessCode.Text,
-				verify: chkVerifyRecipient.IsChecked.Value, 
-				downloadReceipt: chkDownloadReceipt.IsChecked.Value);
+				verifyRecipient: chkVerifyRecipient.IsChecked.Value, 
+				downloadReceiptRequested: chkDownloadReceipt.IsChecked.Value);
 
 			App.SendTransferManager.AddTransferObject(send);
 
