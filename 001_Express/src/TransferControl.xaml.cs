@@ -22,51 +22,37 @@ namespace Express
             lstDownloads.ItemsSource = App.DownloadTransferManager.Queue;
         }
 
-        /// <summary>
-        /// Each button sits in an item's template, so its DataContext is that item.
-        /// </summary>
-        private static TransferObject TransferObjectOf(object sender)
-        {
-            return (TransferObject)((FrameworkElement)sender).DataContext;
-        }
-
         private void btnPause_Click(object sender, RoutedEventArgs e)
         {
-            try
-            {
-                TransferObjectOf(sender).Pause();
-            }
-            catch (Exception ex)
-            {
-                Logger.Error("Exception pausing transfer.", ex);
-                MessageBox.Show(ex.Message, "Exception pausing transfer");
-            }
+            Apply(sender, transferObject => transferObject.Pause(), "pausing");
         }
 
         private void btnResume_Click(object sender, RoutedEventArgs e)
         {
-            try
-            {
-                TransferObjectOf(sender).Resume();
-            }
-            catch (Exception ex)
-            {
-                Logger.Error("Exception resuming transfer.", ex);
-                MessageBox.Show(ex.Message, "Exception resuming transfer");
-            }
+            Apply(sender, transferObject => transferObject.Resume(), "resuming");
         }
 
+        /// <summary>
+        /// The manager removes a cancelled item from its queue.
+        /// </summary>
         private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            Apply(sender, transferObject => transferObject.Cancel(), "cancelling");
+        }
+
+        /// <summary>
+        /// Each button sits in an item's template, so its DataContext is that item.
+        /// </summary>
+        private static void Apply(object sender, Action<TransferObject> action, string doing)
         {
             try
             {
-                // The manager removes a cancelled item from its queue.
-                TransferObjectOf(sender).Cancel();
+                action((TransferObject)((FrameworkElement)sender).DataContext);
             }
             catch (Exception ex)
             {
-                Logger.Error("Exception cancelling transfer.", ex);
-                MessageBox.Show(ex.Message, "Exception cancelling transfer");
+                Logger.Error($"Exception {doing} transfer.", ex);
+                MessageBox.Show(ex.Message, $"Exception {doing} transfer");
             }
         }
     }
