@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SpacesLib;
@@ -46,12 +45,7 @@ namespace Express.Tests
 
             Assert.Equal("big.bin", spaceFile.Name);
             Assert.Equal(5 * 1024 * 1024 + 1234, spaceFile.Size);
-            using (var client = new WebClient())
-            {
-                client.Headers[HttpRequestHeader.Authorization] = Session.CurrentSession.SessionToken;
-                byte[] held = client.DownloadData(string.Format("{0}/api/v1/download/{1}/{2}/{3}", TestServer.Url, spaceFile.SpaceId, spaceFile.FileId, spaceFile.VersionId));
-                Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "big.bin")), held);
-            }
+            Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "big.bin")), TestServer.Download(spaceFile));
         }
 
         [Fact]

@@ -121,6 +121,18 @@ namespace Express.Tests
         }
 
         /// <summary>
+        /// The bytes that the server holds of a file's version.
+        /// </summary>
+        public static byte[] Download(SpaceFile spaceFile)
+        {
+            using (var client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.Authorization] = Session.CurrentSession.SessionToken;
+                return client.DownloadData(string.Format("{0}/api/v1/download/{1}/{2}/{3}", Url, spaceFile.SpaceId, spaceFile.FileId, spaceFile.VersionId));
+            }
+        }
+
+        /// <summary>
         /// Creates a SEND space as SendBatch does, and returns its id.
         /// </summary>
         public static string CreateSpace(string name, string sessionToken = null)

@@ -128,6 +128,41 @@ namespace Express.Tests
         }
 
         /// <summary>
+        /// The file's upload is driven as SendBatch.HandleTransfer's loop drives it, with the
+        /// batch's own progress handler, and the Transfers tab's Pause comes after its first chunk.
+        /// </summary>
+        [Fact]
+        public async Task SendBatchPausedInsideAFileUploadsTheRestAfterResume()
+        {
+            await TestServer.SignInAsync(Alice);
+            string path = WriteFile(12 * 1024 * 1024);
+            var file = new UploadFile(path);
+            var batch = new SendBatch(null, "Resumed", "", new List<string> { Bob }, new List<UploadFile> { file }, DateTime.Now.AddDays(7), null, false, false);
+            bool paused = false;
+            file.TransferredBytes += (sender, e) =>
+            {
+                if (!paused)
+                {
+                    paused = true;
+                    batch.Pause();
+                }
+            };
+            file.TransferredBytes += (EventHandler<UploadFile.TransferredBytesEventArgs>)Delegate.CreateDelegate(
+                typeof(EventHandler<UploadFile.TransferredBytesEventArgs>), batch, "UploadFile_TransferredBytes");
+            string spaceId = TestServer.CreateSpace("Resumed");
+
+            Assert.Null(await file.UploadToSpaceAsync(spaceId));
+            Assert.True(batch.IsStopped);
+            Assert.Equal(5 * 1024 * 1024, file.BytesUploaded);
+
+            batch.Resume();
+            SpaceFile spaceFile = await file.UploadToSpaceAsync(spaceId);
+
+            Assert.NotNull(spaceFile);
+            Assert.Equal(File.ReadAllBytes(path), TestServer.Download(spaceFile));
+        }
+
+        /// <summary>
         /// Needs no server: the queue is saved and loaded with the same calls and element type as
         /// TransferManager's SaveQueue and LoadQueue, while handlers are attached as during a
         /// transfer.

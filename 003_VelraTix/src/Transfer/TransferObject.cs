@@ -110,9 +110,14 @@ namespace VelraTix.Transfer
             OnChanged();
         }
 
+        /// <summary>
+        /// Clears what Unabort clears as well, so an upload or download that the pause stopped
+        /// inside goes on from where it stopped.
+        /// </summary>
         public void Resume()
         {
             _paused = false;
+            Unabort();
             OnPropertyChanged("IsPaused");
 
             Resumed?.Invoke(this, EventArgs.Empty);
