@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using SpacesLib;
 using SpacesLib.Proxy;
 using SpacesLib.Utilities;
@@ -74,10 +76,19 @@ namespace Express.Tests
             Assert.Equal(twoFactor, Session.twoFactorEnabled);
         }
 
+        /// <summary>
+        /// SpacesLib tries each refused sign-in three times; two mistakes still let the right
+        /// password in, while five in a row block the account.
+        /// </summary>
         [Fact]
         public async Task RepeatedFailuresBlockTheUser()
         {
             await TestServer.StartAsync();
+            Assert.False(await Session.BeginNativeAsync("frank@melbelix.test", "Passw0rd", "default"));
+            Assert.False(await Session.BeginNativeAsync("frank@melbelix.test", "passw0rd!", "default"));
+            Assert.True(await Session.BeginNativeAsync("frank@melbelix.test", TestServer.Password, "default"));
+            await TestServer.SignOutAsync();
+
             for (int i = 0; i < 5; i++)
             {
                 await Session.BeginNativeAsync("frank@melbelix.test", "wrong", "default");
@@ -99,6 +110,37 @@ namespace Express.Tests
 
             Assert.False(await Session.ResumeAsync(token));
             Assert.Null(Session.CurrentSession);
+        }
+
+        /// <summary>
+        /// The link that Space.BrowseAsync opens in the browser, made as it makes it.
+        /// </summary>
+        [Fact]
+        public async Task BrowseLinkShowsTheOwnerTheSpaceOnce()
+        {
+            await TestServer.SignInAsync(Alice);
+            JToken space = TestServer.Call("POST", "/v1/spaces", new { name = "Browsed", status = "SEND" });
+            string path = Path.Combine(Path.GetTempPath(), "browsed-" + Guid.NewGuid() + ".txt");
+            File.WriteAllText(path, "shown");
+            try
+            {
+                await new UploadFile(path).UploadToSpaceAsync((string)space["id"]);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+            string link = await Session.CurrentSession.GetAuthedUrlForUrlAsync(Environments.WebUrl, "/space/" + (string)space["url"]);
+
+            var (status, at, html) = TestServer.Browse(link, new CookieContainer());
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal("/space/" + (string)space["url"], at.AbsolutePath);
+            Assert.Contains("<h1>Browsed</h1>", html);
+            Assert.Contains(Path.GetFileName(path), html);
+
+            var again = TestServer.Browse(link, new CookieContainer());
+            Assert.Equal(HttpStatusCode.NotFound, again.Status);
+            Assert.Contains("unknown or used", again.Html);
         }
 
         /// <summary>

@@ -98,6 +98,30 @@ namespace Express.Tests
             }
         }
 
+        /// <summary>
+        /// Opens a page as a browser does, keeping its cookies and following its redirects, and
+        /// returns its status, where it ended and its HTML.
+        /// </summary>
+        public static (HttpStatusCode Status, Uri At, string Html) Browse(string url, CookieContainer cookies)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.CookieContainer = cookies;
+            HttpWebResponse response;
+            try
+            {
+                response = (HttpWebResponse)request.GetResponse();
+            }
+            catch (WebException e) when (e.Response != null)
+            {
+                response = (HttpWebResponse)e.Response;
+            }
+            using (response)
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                return (response.StatusCode, response.ResponseUri, reader.ReadToEnd());
+            }
+        }
+
         private static string Attribute(string tag, string name)
         {
             Match match = Regex.Match(tag, "\\b" + name + "=\"([^\"]*)\"");

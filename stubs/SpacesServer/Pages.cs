@@ -1,6 +1,7 @@
-// Stand-in for the pages of the Spaces web app (logout-redirect, secure-forward, receive), of the
-// corporate (SAML) sign-in service (corp-login) and of the Google sign-in service (oauth authorize),
-// which SamlLoginWindow, OAuthWindow, GoogleOauth and a share's Link open. Plain HTML forms.
+// Stand-in for the pages of the Spaces web app (logout-redirect, secure-forward, space, receive),
+// of the corporate (SAML) sign-in service (corp-login) and of the Google sign-in service (oauth
+// authorize), which SamlLoginWindow, OAuthWindow, GoogleOauth, Space.BrowseAsync and a share's Link
+// open. Plain HTML forms.
 using System.Net;
 
 namespace SpacesServer;
@@ -28,15 +29,33 @@ internal static class Pages
             }
         });
 
-        // Shows who the link is for; the token stays unused for the program to sign in with.
-        app.MapGet("/secure-forward/{userId}/{token}", (string userId, string token, string? redirectUrl) =>
+        // With a redirectUrl, as Session.GetAuthedUrlForUrlAsync makes it, the token signs the
+        // browser in, once, and sends it there. Without one the page shows who the link is for, and
+        // the token stays unused for the program to sign in with.
+        app.MapGet("/secure-forward/{userId}/{token}", (HttpContext ctx, string userId, string token, string? redirectUrl) =>
         {
             lock (st)
             {
                 if (!st.OneTimeTokens.TryGetValue(token, out var owner) || owner != userId)
                     return Page("Sign-in link", "<p>This sign-in link is unknown or used.</p>", 404);
-                var next = string.IsNullOrEmpty(redirectUrl) ? "" : $"<p>Next: {Enc(redirectUrl)}</p>";
-                return Page("Signed in", $"<p>Signed in as {Enc(st.UserById(userId)!.Email)}. You can return to the application.</p>{next}", 200);
+                if (string.IsNullOrEmpty(redirectUrl))
+                    return Page("Signed in", $"<p>Signed in as {Enc(st.UserById(userId)!.Email)}. You can return to the application.</p>", 200);
+                st.OneTimeTokens.Remove(token);
+                ctx.Response.Cookies.Append("sessionId", st.NewSession(userId).Id, new CookieOptions { HttpOnly = true });
+                return Results.Redirect(redirectUrl);
+            }
+        });
+
+        // A space's own page, shown to its owner whose browser a secure-forward link signed in.
+        app.MapGet("/space/{url}", (HttpContext ctx, string url) =>
+        {
+            lock (st)
+            {
+                var user = st.Sessions.TryGetValue(ctx.Request.Cookies["sessionId"] ?? "", out var session) ? st.UserById(session.UserId) : null;
+                if (user == null) return Page("Sign in", "<p>Open this space from the application to sign in.</p>", 401);
+                var space = st.Spaces.Values.FirstOrDefault(s => s.Url == url && s.Status != "DELETED");
+                if (space == null || space.OwnerId != user.Id) return Page("Not found", "<p>You have no space at this address.</p>", 404);
+                return Page(space.Name ?? "Space", $"<p>{Enc(space.Description ?? "")}</p>{FileList(space)}", 200);
             }
         });
 
@@ -80,8 +99,7 @@ internal static class Pages
                 if (space.AccessCode != null && space.AccessCode != accessCode)
                     return Page("Access code", $"<form method=\"get\"><label>Access code <input name=\"accessCode\" type=\"password\"></label> <button type=\"submit\">Open</button></form>", 403);
                 foreach (var share in st.Shares.Where(sh => sh.SpaceId == space.Id)) share.Views++;
-                var items = string.Concat(space.Files.Select(f => $"<li>{Enc(f.Name)} ({f.Versions.Last().Size} bytes)</li>"));
-                return Page(space.Name ?? "Files", $"<p>{Enc(space.Description ?? "")}</p><ul>{items}</ul>", 200);
+                return Page(space.Name ?? "Files", $"<p>{Enc(space.Description ?? "")}</p>{FileList(space)}", 200);
             }
         });
 
@@ -97,6 +115,9 @@ internal static class Pages
         ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : FormCollection.Empty;
 
     private static string Enc(string s) => WebUtility.HtmlEncode(s);
+
+    private static string FileList(SpaceRec space) =>
+        "<ul>" + string.Concat(space.Files.Select(f => $"<li>{Enc(f.Name)} ({f.Versions.Last().Size} bytes)</li>")) + "</ul>";
 
     private static IResult Page(string title, string body, int status) =>
         Results.Content($"<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>{Enc(title)}</title></head><body><h1>{Enc(title)}</h1>{body}</body></html>",

@@ -10,7 +10,11 @@ namespace SpacesServer;
 public class Seed
 {
     public JsonObject ClientVersion { get; set; } = new();
-    public int FailedLoginLimit { get; set; } = 5;
+    /// <summary>
+    /// Refused password tries in a row that block the account. SpacesLib tries a refused sign-in
+    /// three times, so 15 tries are five sign-ins.
+    /// </summary>
+    public int FailedLoginLimit { get; set; } = 15;
     public Dictionary<string, Provider> OauthProviders { get; set; } = new();
     public JsonObject DefaultPolicies { get; set; } = new();
     public List<Plan> Plans { get; set; } = new();
