@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SpacesLib;
+using SpacesLib.Proxy;
 using Xunit;
 
 namespace Express.Tests
@@ -59,6 +60,38 @@ namespace Express.Tests
             Assert.StartsWith("Upload size exceeds maximum", error.InnerException.Message);
         }
 
+        /// <summary>
+        /// Through a proxy that refuses the first chunk with its own error page, the chunk is sent
+        /// again and the upload completes.
+        /// </summary>
+        [Fact]
+        public async Task UploadSendsAgainAChunkThatFailed()
+        {
+            await TestServer.SignInAsync(Alice);
+            string spaceId = TestServer.CreateSpace("proxied");
+            string path = WriteFile("proxied.bin", 1000);
+            using (var proxy = new RefusingProxy())
+            {
+                ApplicationProxyConfiguration.SetConfiguration(new ProxyConfiguration { Proxy = proxy.Url });
+                try
+                {
+                    Environments.Init("LOCAL");
+                    API.SetToken(Session.CurrentSession.SessionToken);
+
+                    SpaceFile spaceFile = await new UploadFile(path).UploadToSpaceAsync(spaceId);
+
+                    Assert.Equal(1, proxy.Refused);
+                    Assert.Equal(File.ReadAllBytes(path), TestServer.Download(spaceFile));
+                }
+                finally
+                {
+                    ApplicationProxyConfiguration.SetConfiguration(null);
+                    Environments.Init("LOCAL");
+                    API.SetToken(Session.CurrentSession.SessionToken);
+                }
+            }
+        }
+
         [Fact]
         public async Task NewRevisionAddsAVersion()
         {
@@ -86,6 +119,36 @@ namespace Express.Tests
             spaceFile.Name = "../climbed.bin";
             await Assert.ThrowsAsync<Exception>(() => spaceFile.DownloadAsync(target));
             Assert.False(File.Exists(Path.Combine(folder, "climbed.bin")));
+        }
+
+        /// <summary>
+        /// The server refuses a version whose upload is not complete; the download tries again
+        /// and gets the file once the upload has finished.
+        /// </summary>
+        [Fact]
+        public async Task DownloadRetriesUntilTheUploadIsComplete()
+        {
+            await TestServer.SignInAsync(Alice);
+            string spaceId = TestServer.CreateSpace("retried");
+            var upload = new UploadFile(WriteFile("retried.bin", 5 * 1024 * 1024 + 100));
+            EventHandler<UploadFile.TransferredBytesEventArgs> pause = (sender, e) => e.Abort = true;
+            upload.TransferredBytes += pause;
+            Assert.Null(await upload.UploadToSpaceAsync(spaceId));
+            upload.TransferredBytes -= pause;
+            upload.ShouldAbort = false;
+            JToken file = FilesOf(spaceId).Single();
+            var spaceFile = new SpaceFile { Name = "retried.bin", SpaceId = spaceId, FileId = (string)file["fileId"], VersionId = (string)file["versionId"] };
+            // The download reports 0 bytes at its start and again after each failed attempt.
+            int reports = 0;
+            var refused = new TaskCompletionSource<bool>();
+            spaceFile.TransferredBytes += (sender, e) => { if (++reports == 2) refused.TrySetResult(true); };
+            string target = Directory.CreateDirectory(Path.Combine(folder, "target")).FullName;
+
+            Task<FileInfo> download = spaceFile.DownloadAsync(target);
+            await refused.Task;
+            await upload.UploadToSpaceAsync(spaceId);
+
+            Assert.Equal(File.ReadAllBytes(upload.Path), File.ReadAllBytes((await download).FullName));
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System.IO;
+using SpacesLib;
 using SpacesLib.Models;
 using SpacesLib.Utilities;
 using Xunit;
@@ -22,6 +24,20 @@ namespace Express.Tests
         public void EmailHelperIsValid(string email, bool expected)
         {
             Assert.Equal(expected, EmailHelper.IsValid(email));
+        }
+
+        /// <summary>
+        /// FileList keeps a file out when it is already listed, by this equality.
+        /// </summary>
+        [Fact]
+        public void UploadFileEqualsTheSameFileByAnyPath()
+        {
+            var relative = new UploadFile { Path = "report.pdf" };
+            var full = new UploadFile { Path = Path.GetFullPath("report.pdf") };
+
+            Assert.True(relative.Equals(full));
+            Assert.True(full.Equals(relative));
+            Assert.Equal(relative.GetHashCode(), full.GetHashCode());
         }
 
         [Theory]

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SpacesLib;
@@ -162,6 +164,77 @@ namespace Express.Tests
         public static string CreateSpace(string name, string sessionToken = null)
         {
             return (string)Call("POST", "/v1/spaces", new { name, status = "SEND" }, sessionToken)["id"];
+        }
+    }
+
+    /// <summary>
+    /// An HTTP proxy on a loopback port that answers the first upload request it gets with a
+    /// gateway error page, as a proxy does while the server is out of its reach for a moment,
+    /// and passes every other connection on to the stand-in server.
+    /// </summary>
+    internal sealed class RefusingProxy : IDisposable
+    {
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private int refused;
+
+        public RefusingProxy()
+        {
+            listener.Start();
+            Task.Run(AcceptAsync);
+        }
+
+        public string Url => "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        public int Refused => refused;
+
+        private async Task AcceptAsync()
+        {
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = await listener.AcceptTcpClientAsync();
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                _ = Task.Run(() => ServeAsync(client));
+            }
+        }
+
+        private async Task ServeAsync(TcpClient client)
+        {
+            using (client)
+            {
+                NetworkStream stream = client.GetStream();
+                var head = new List<byte>();
+                while (head.Count < 4 || Encoding.ASCII.GetString(head.ToArray(), head.Count - 4, 4) != "\r\n\r\n")
+                {
+                    int b = stream.ReadByte();
+                    if (b < 0) return;
+                    head.Add((byte)b);
+                }
+                if (Encoding.ASCII.GetString(head.ToArray()).Contains("/upload/") && Interlocked.CompareExchange(ref refused, 1, 0) == 0)
+                {
+                    const string page = "<html><body><h1>502 Bad Gateway</h1></body></html>";
+                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 502 Bad Gateway\r\nContent-Type: text/html\r\nContent-Length: " + page.Length + "\r\nConnection: close\r\n\r\n" + page);
+                    await stream.WriteAsync(answer, 0, answer.Length);
+                    return;
+                }
+                using (var server = new TcpClient("localhost", 8080))
+                {
+                    NetworkStream upstream = server.GetStream();
+                    await upstream.WriteAsync(head.ToArray(), 0, head.Count);
+                    await Task.WhenAny(stream.CopyToAsync(upstream), upstream.CopyToAsync(stream));
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
         }
     }
 

@@ -29,18 +29,19 @@ namespace SpacesLib
             string url = Environments.contentBaseUrl + string.Format("/v1/download/{0}/{1}/{2}",
                 spaceFile.SpaceId, spaceFile.FileId, spaceFile.VersionId);
 
-            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(url);
-            request.Method = "GET";
-            request.UserAgent = API.UserAgent;
-            request.Headers.Add("Authorization", API.SessionToken);
-
-            LoggingManager.RESTRequest(request);
-
             int attempt = 1;
             HttpWebResponse response;
 
             while (true)
             {
+                // A request is sent only once, so each attempt makes its own.
+                HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(url);
+                request.Method = "GET";
+                request.UserAgent = API.UserAgent;
+                request.Headers.Add("Authorization", API.SessionToken);
+
+                LoggingManager.RESTRequest(request);
+
                 try
                 {
                     WebResponse webResponse = await request.GetResponseAsync();

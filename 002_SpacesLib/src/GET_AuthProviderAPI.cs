@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using RestSharp;
 
@@ -16,18 +17,18 @@ namespace SpacesLib
 
         public GET_AuthProviderAPI(string providerName, string authCode, string redirectUrl, string inletType)
         {
-            // Unlike the OAuth login call, neither the code nor the provider is escaped here.
-            string resource = string.Format(ResourceURL, providerName, authCode);
+            // Every value is escaped, so reserved characters stay part of it in the path or query.
+            string resource = string.Format(ResourceURL, Uri.EscapeDataString(providerName), Uri.EscapeDataString(authCode));
             if (!string.IsNullOrEmpty(redirectUrl))
             {
-                // The value is appended raw, so a URL that contains '&' or '?' changes the query.
-                resource += "&redirectUrl=" + redirectUrl;
+                // Escaped, so the URL's own '?' and '&' stay part of the value.
+                resource += "&redirectUrl=" + Uri.EscapeDataString(redirectUrl);
             }
 
             // Optional parameters. A null or empty value leaves the key out entirely.
             if(!string.IsNullOrEmpty(inletType))
             {
-                resource += "&inletType=" + inletType;
+                resource += "&inletType=" + Uri.EscapeDataString(inletType);
             }
 
             Request = new RestRequest(resource);

@@ -21,11 +21,11 @@ namespace SpacesLib
 		{
 			get
 			{
-				// Header names are matched case-sensitively here; returns null when no Location
-				// header is present.
+				// Header names are matched ignoring case, as HTTP allows; returns null when no
+				// Location header is present.
 				foreach (Parameter h in Response.Headers)
 				{
-					if (h.Name.Equals("Location"))
+					if (h.Name.Equals("Location", StringComparison.OrdinalIgnoreCase))
 						return new Uri((string)h.Value);
 				}
 

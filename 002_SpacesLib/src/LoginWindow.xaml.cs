@@ -186,6 +186,25 @@ namespace SpacesLib
                 return;
             }
 
+            // The token is read only once the token page's own navigation has completed, so the
+            // script sees neither the blank page nor the token page of an earlier attempt.
+            var tokenPageLoaded = new TaskCompletionSource<bool>();
+            ulong? tokenNavigationId = null;
+            EventHandler<CoreWebView2NavigationStartingEventArgs> tokenPageStarting = (s, args) =>
+            {
+                if (new Uri(args.Uri).AbsolutePath.StartsWith("/cgrt")) tokenNavigationId = args.NavigationId;
+            };
+            EventHandler<CoreWebView2NavigationCompletedEventArgs> tokenPageCompleted = null;
+            tokenPageCompleted = (s, args) =>
+            {
+                if (args.NavigationId != tokenNavigationId) return;
+                webView.NavigationStarting -= tokenPageStarting;
+                webView.NavigationCompleted -= tokenPageCompleted;
+                tokenPageLoaded.TrySetResult(args.IsSuccess);
+            };
+            webView.NavigationStarting += tokenPageStarting;
+            webView.NavigationCompleted += tokenPageCompleted;
+
             // Going to a blank page first makes the token page load again even when its address
             // has not changed, so a fresh token is produced for this attempt.
             webView.Source = new Uri("about:blank");
@@ -198,6 +217,7 @@ namespace SpacesLib
 
             if (Session.IsCastleEnabled)
             {
+                await tokenPageLoaded.Task;
                 await GetCastleTokenAndLogin(email, password, 0, sender);
             }
             else
@@ -362,6 +382,7 @@ namespace SpacesLib
 
                 while (attempts < 5)
                 {
+                    attempts++;
                     castleToken = await webView.CoreWebView2.ExecuteScriptAsync(CASTLE_TOKEN_METHOD);
 
                     castleToken = castleToken.RemoveSurroundingQuotes();
@@ -375,9 +396,11 @@ namespace SpacesLib
                     }
                 }
 
+                // Five reads without a token end the attempt as a failed sign-in.
                 if (!userLoggedIn)
                 {
-                    GetCastleTokenAndLogin(email, password, attempts++, sender);
+                    ShowNativeError("Sign in failed. Try again.");
+                    ((Button)sender).IsEnabled = true;
                 }
 
             }

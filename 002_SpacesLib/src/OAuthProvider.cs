@@ -37,16 +37,19 @@ namespace SpacesLib
                     return null;
                 }
 
-                oauthProviders = new List<OAuthProvider>();
+                var providers = new List<OAuthProvider>();
 
                 foreach (var kv in api.ResponseData)
                 {
                     var info = kv.Value;
                     // A malformed authUrl or redirectUri throws UriFormatException out of this
-                    // method and leaves a partly filled cache.
+                    // method, and the cache stays empty for the next call to fetch again.
                     var provider = new OAuthProvider(info.name, new Uri(info.authUrl), new Uri(info.redirectUri));
-                    oauthProviders.Add(provider);
+                    providers.Add(provider);
                 }
+
+                // Published only once filled, so no caller gets a partial list.
+                oauthProviders = providers;
             }
 
             return oauthProviders;

@@ -78,11 +78,11 @@ namespace SpacesLib
                     string[] parameters = e.Url.Query.Substring(1).Split(new char[] { '&' });
                     foreach (String parameter in parameters)
                     {
-                        // Keeps the text after the first '='. A later parameter starting with
-                        // "code" overwrites an earlier one.
-                        if (parameter.StartsWith("code"))
+                        // Keeps the text after the first '='. A later "code" parameter
+                        // overwrites an earlier one.
+                        if (parameter.StartsWith("code="))
                         {
-                            this.AuthCode = parameter.Split(new char[] { '=' })[1];
+                            this.AuthCode = parameter.Split(new char[] { '=' }, 2)[1];
                         }
                     }
                 }

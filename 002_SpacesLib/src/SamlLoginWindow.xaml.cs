@@ -37,11 +37,14 @@ namespace SpacesLib
             base.OnContentRendered(e);
             WebViewHelper webViewHelper = new WebViewHelper(webView);
 
+            // Attached before the wait, so a window closed while the environment is still being
+            // set up restores the proxy and reports too.
+            webView.Unloaded += WebView_Unloaded;
+
             await webViewHelper.InitEnvironment(true, sourceUrl);
 
             webView.CoreWebView2.DOMContentLoaded += CoreWebView2_DOMContentLoaded;
             webView.CoreWebView2.NavigationStarting += CoreWebView2_NavigationStarting;
-            webView.Unloaded += WebView_Unloaded;
         }
 
         /// <summary>
@@ -94,7 +97,11 @@ namespace SpacesLib
 
             Logger.Info("SAML Window Navigated to " + url);
 
-            if (url.AbsolutePath.StartsWith("/secure-forward/"))
+            // Credentials are taken only from the web app's own pages, where the sign-on started,
+            // not from any other site visited on the way.
+            bool atWebApp = Uri.Compare(url, new Uri(sourceUrl), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0;
+
+            if (atWebApp && url.AbsolutePath.StartsWith("/secure-forward/"))
             {
                 // 16 is the length of "/secure-forward/". The rest splits into at most two parts,
                 // the user id and the token, and the token may itself contain slashes.
@@ -105,18 +112,19 @@ namespace SpacesLib
                 webView.Stop();
                 this.Close();
             }
-            else if (url.AbsolutePath.StartsWith("/oauth/melbelix") && !String.IsNullOrEmpty(url.Query))
+            else if (atWebApp && url.AbsolutePath.StartsWith("/oauth/melbelix") && !String.IsNullOrEmpty(url.Query))
             {
+                // Values are unescaped here and escaped again by the API call that sends them.
                 string[] parameters = url.Query.Substring(1).Split(new char[] { '&' });
                 foreach (String parameter in parameters)
                 {
-                    if (parameter.StartsWith("code"))
+                    if (parameter.StartsWith("code="))
                     {
-                        _samlLoginData.AuthCode = parameter.Split(new char[] { '=' })[1];
+                        _samlLoginData.AuthCode = Uri.UnescapeDataString(parameter.Split(new char[] { '=' }, 2)[1]);
                     }
-                    if (parameter.StartsWith("inletType"))
+                    if (parameter.StartsWith("inletType="))
                     {
-                        _samlLoginData.InletType = parameter.Split(new char[] { '=' })[1];
+                        _samlLoginData.InletType = Uri.UnescapeDataString(parameter.Split(new char[] { '=' }, 2)[1]);
                     }
                 }
 

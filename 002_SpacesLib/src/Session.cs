@@ -196,7 +196,7 @@ namespace SpacesLib
 
         /// <summary>
         /// The session becomes current before validation so the API carries its token; if
-        /// validation fails it is cleared again, which also clears the token.
+        /// validation fails or throws it is cleared again, which also clears the token.
         /// </summary>
         public static async Task<bool> ResumeAsync(string sessionToken)
         {
@@ -204,11 +204,19 @@ namespace SpacesLib
 
             CurrentSession = new Session(sessionToken);
 
-            if (!await CurrentSession.RetrieveInfoAsync())
+            try
             {
-                Logger.Warn("Failed to Resume Session.");
+                if (!await CurrentSession.RetrieveInfoAsync())
+                {
+                    Logger.Warn("Failed to Resume Session.");
+                    CurrentSession = null;
+                    return false;
+                }
+            }
+            catch
+            {
                 CurrentSession = null;
-                return false;
+                throw;
             }
 
             Logger.InfoFormat("Session resumed for User [{0}].", CurrentSession.User);

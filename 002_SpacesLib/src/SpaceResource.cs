@@ -147,28 +147,31 @@ namespace SpacesLib
             if (!await api.ExecuteAsync())
             {
                 // Parses the error body as a ShareError before the status is checked, so a body
-                // that is not JSON throws a JSON error here instead of the API error.
+                // that is not JSON throws a JSON error here instead of the API error. An empty body,
+                // or one without errorMessage, goes on to the API error below.
                 ShareError share = JsonConvert.DeserializeObject<ShareError>(api.Response.Content);
+                string errorMessage = share?.errorMessage ?? string.Empty;
                 // Deal with the series of errors we know about.
-                if (api.Response.StatusCode == (HttpStatusCode)422 && share.errorMessage.Contains("No valid recipient"))
+                if (api.Response.StatusCode == (HttpStatusCode)422 && errorMessage.Contains("No valid recipient"))
                 {
                     // The space is deleted before throwing, so a failed send leaves no half-made
                     // space behind.
                     await DeleteSpaceAsync(spaceId);
                     throw new Exception("No valid recipient found. Your files have NOT been sent.");
                 }
-                else if (share.errorMessage.Contains("EMAIL_QUOTA_EXCEEDED_REPEATEDLY"))
+                else if (errorMessage.Contains("EMAIL_QUOTA_EXCEEDED_REPEATEDLY"))
                 {
                     // errorMessage is itself a JSON string, so it is parsed a second time to read
                     // the error type.
-                    ShareError.DailyShareErrorInfo errorInfo = JsonConvert.DeserializeObject<ShareError.DailyShareErrorInfo>(share.errorMessage);
-                    // If the nested type is anything else, nothing is thrown and the method
-                    // returns as if the send worked.
+                    ShareError.DailyShareErrorInfo errorInfo = JsonConvert.DeserializeObject<ShareError.DailyShareErrorInfo>(errorMessage);
+                    // If the nested type is anything else, the send failed all the same and throws
+                    // with the raw response content.
                     if (errorInfo.type.Equals("EMAIL_QUOTA_EXCEEDED_REPEATEDLY"))
                     {
                         await DeleteSpaceAsync(spaceId);
                         throw new Exception("Sorry, you've exceeded your daily send recipient limit.\nYour files have NOT been sent. Please try your send again later.");
                     }
+                    api.ThrowExceptionWithResponseContent();
                 }
                 else
                 {

@@ -150,7 +150,7 @@ namespace SpacesLib
 
         public override bool Equals(object obj)
         {
-            return obj is UploadFile && System.IO.Path.GetFullPath(Path).Equals(((UploadFile)obj).Path);
+            return obj is UploadFile && System.IO.Path.GetFullPath(Path).Equals(System.IO.Path.GetFullPath(((UploadFile)obj).Path));
         }
 
         /// <summary>

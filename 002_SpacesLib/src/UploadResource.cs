@@ -31,8 +31,7 @@ namespace SpacesLib
         private static readonly ILog Logger = LogManager.GetLogger(typeof(UploadResource));
 
         /// <summary>
-        /// Holds the last upload-limit message so the outer catch can rethrow it; it is shared by
-        /// all uploads.
+        /// Holds the last upload-limit message; it is shared by all uploads.
         /// </summary>
         public static string uploadString = null;
 
@@ -161,19 +160,27 @@ namespace SpacesLib
                             // check daily upload size limit, if fails break the api execution and throw error.
                             string content = api.Response.Content;
                             // The error body holds a nested JSON string in errorMessage, so it is
-                            // parsed twice to get the type.
-                            FileUploadLimit fileUploadLimit = JsonConvert.DeserializeObject<FileUploadLimit>(content);
-                            string erroMesssage = fileUploadLimit.errorMessage;
-                            var viewErrorText = JsonConvert.DeserializeObject<FileUploadLimit.FileSize>(erroMesssage);
+                            // parsed twice to get the type. An empty body, or any other, such as a
+                            // proxy's error page, leaves the type unknown and the chunk is retried.
+                            FileUploadLimit.FileSize viewErrorText = null;
+                            try
+                            {
+                                FileUploadLimit fileUploadLimit = JsonConvert.DeserializeObject<FileUploadLimit>(content);
+                                string erroMesssage = fileUploadLimit?.errorMessage;
+                                viewErrorText = JsonConvert.DeserializeObject<FileUploadLimit.FileSize>(erroMesssage ?? string.Empty);
+                            }
+                            catch (JsonException)
+                            {
+                            }
                             // Size-limit errors are not retried and are raised straight away.
-                            if (viewErrorText.type.Equals("FILE_SIZE_EXCEEDED"))
+                            if (viewErrorText?.type == "FILE_SIZE_EXCEEDED")
                             {
                                 // Whole-GB division rounds down; for example, 5368709120 bytes
                                 // gives 5 GB.
                                 long size = long.Parse(viewErrorText.fileSizeLimit) / BYTES_IN_GB;
                                 ErrorMessageHelper.EXCEPTION_UPLOAD = uploadString = "Upload size exceeds maximum " + Convert.ToString(size) + " GB limit.\nPlease reduce the upload file size to " + Convert.ToString(size) + " GB or less.";
-                                // InvalidOperationException is caught below and rethrown using
-                                // uploadString.
+                                // InvalidOperationException is caught below and rethrown with
+                                // its message.
                                 throw new System.InvalidOperationException(uploadString);
                             }
                             // here failed attempts are greater than MAX_ATTEMPTS
@@ -203,10 +210,10 @@ namespace SpacesLib
                     return spaceFile;
                 }
             }
-            catch (InvalidOperationException)
+            catch (InvalidOperationException e)
             {
                 //packing the required exception message
-                throw new Exception(uploadString);
+                throw new Exception(e.Message, e);
             }
             catch (Exception ex)
             {

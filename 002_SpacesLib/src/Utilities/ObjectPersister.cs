@@ -37,11 +37,12 @@ namespace SpacesLib.Utilities
         /// <param name="objectToSerialize">The object to write out.</param>
         public static void WriteToFile<T>(string filename, T objectToSerialize)
         {
+            string tempFile = null;
             try
             {
                 // Creates a new, empty file with a unique name in the user's temp folder.
                 // Serializing there first leaves the target file untouched if serialization fails.
-                string tempFile = Path.GetTempFileName();
+                tempFile = Path.GetTempFileName();
 
                 // OpenWrite does not truncate, but the temp file starts empty, so no old bytes can
                 // remain.
@@ -61,7 +62,9 @@ namespace SpacesLib.Utilities
             catch (Exception e)
             {
                 // Any failure is logged and swallowed, so callers are not told the write failed.
+                // The temp file is deleted as well, so failed writes leave none behind.
                 Logger.Error(e.Message);
+                if (tempFile != null) File.Delete(tempFile);
             }
         }
 
