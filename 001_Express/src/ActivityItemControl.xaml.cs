@@ -177,6 +177,9 @@ namespace Express
             }
             catch (Exception ex)
             {
+                // A failed delete or refresh clears the ID too, so the space is not treated as
+                // being deleted from then on.
+                spaceIdToDelete = null;
                 Logger.Error("Exception deleting", ex);
                 MessageBox.Show(ex.Message, "Exception deleting");
             }

@@ -249,8 +249,9 @@ namespace Express
 				}
 			}
 
-			// a free user who has not verified may not exceed the recipients allowed before verification
-			if (Session.Plan.PlanLevel == Plan.PlanLevels.Lite && !Session.CurrentSession.User.Verified && 
+			// a free user who has not verified may not exceed the recipients allowed before verification;
+			// a missing plan is treated like the free plan, as for zipping
+			if ((Session.Plan == null || Session.Plan.PlanLevel == Plan.PlanLevels.Lite) && !Session.CurrentSession.User.Verified && 
 				Session.CurrentSession.Quotas.SharesBeforeVerify > 0 && sendEmailAddresses.Count > Session.CurrentSession.Quotas.SharesBeforeVerify)
 			{
 				MessageBox.Show(string.Format("Sending files to more than {0} recipients requires verification.", Session.CurrentSession.Quotas.SharesBeforeVerify), "Please verify your email address before continuing", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -323,6 +324,7 @@ namespace Express
 			
 			// zip
 			List<UploadFile> fileListToSend;
+			FileStream zipFile = null;
 			try
 			{
 				string zipFilename = null;
@@ -350,7 +352,8 @@ namespace Express
 					string zipPath = Path.Combine(tempDir, zipFilenameOnly);
 
 					Logger.DebugFormat("Zipping files to \"{0}\"", zipPath);
-					ZipOutputStream zipOutputStream = new ZipOutputStream(File.Create(zipPath));
+					zipFile = File.Create(zipPath);
+					ZipOutputStream zipOutputStream = new ZipOutputStream(zipFile);
 
 					fileListToSend = new List<UploadFile>();
 
@@ -393,6 +396,8 @@ namespace Express
 			}
 			catch (Exception ex)
 			{
+				// Releases the temp zip file, which a failed zip leaves open.
+				zipFile?.Dispose();
 				Logger.Error("Exception while zipping files.", ex);
 
 				MessageBox.Show("Zipping files failed.", "Failed to zip files", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -459,11 +464,13 @@ namespace Express
 		void ZipAndAddFolder(string folderPath)
 		{
 			Logger.DebugFormat("Folder \"{0}\" selected for upload.", folderPath);
+			FileStream zipFile = null;
 			try
 			{
 				DirectoryInfo directoryInfo = new System.IO.DirectoryInfo(folderPath);
 				string zipPath = Path.Combine(Path.GetTempPath(), directoryInfo.Name + ".zip");
-				ZipOutputStream zipOutputStream = new ZipOutputStream(File.Create(zipPath));
+				zipFile = File.Create(zipPath);
+				ZipOutputStream zipOutputStream = new ZipOutputStream(zipFile);
 
 				// Skips the folder's own path and its separator so entries are relative to the
 				// folder. For example, "C:\Docs" has length 7, giving an offset of 8, so
@@ -482,6 +489,8 @@ namespace Express
 			}
 			catch (Exception ex)
 			{
+				// Releases the temp zip file, which a failed zip leaves open.
+				zipFile?.Dispose();
 				MessageBox.Show(ex.Message, "Exception adding folder");
 				Logger.Error("Exception adding folder.", ex);
 			}
