@@ -483,10 +483,12 @@ namespace VelraTix.Transfer
                 // and name are left as they were.
                 if (CurrentFileIndex != Files.Count)
                 {
+                    // TransferStats takes the one-based file number. Update comes first, so the
+                    // finished file's bytes are added to the total before the new file's count
+                    // replaces them.
+                    TransferStats.Update(CurrentFileIndex + 1, CurrentShortenedFilename);
                     OnPropertyChanged("CurrentFileBytesTransferred");
                     OnPropertyChanged("CurrentFile");
-                    // TransferStats takes the one-based file number.
-                    TransferStats.Update(CurrentFileIndex + 1, CurrentShortenedFilename);
                 }
             }
             else if (args.PropertyName == "Status")

@@ -213,10 +213,8 @@ namespace VelraTix.Transfer
         {
             shutdown = true;
 
-            if (currentTransferObject != null)
-            {
-                currentTransferObject.Abort();
-            }
+            // Read once, as the worker may clear it at any moment.
+            currentTransferObject?.Abort();
 
             lock (Queue)
             {
@@ -250,7 +248,10 @@ namespace VelraTix.Transfer
                     while (QueueCount == 0 ||
                            Queue.ElementAt(0).IsPaused)
                     {
-                        Monitor.Wait(Queue);
+                        // Checked under the lock before waiting as well, so a Shutdown that
+                        // pulsed before this wait is not missed.
+                        if (!shutdown)
+                            Monitor.Wait(Queue);
 
                         if (shutdown)
                         {
@@ -276,6 +277,8 @@ namespace VelraTix.Transfer
                 catch (Exception e)
                 {
                     Logger.Error($"Pausing transfer of \"{currentTransferObject.Name}\" due to an exception.  Please resume to retry.", e);
+                    // A paused head is waited on, not retried at once.
+                    currentTransferObject.Pause();
 
                     if (ErrorOccurred != null)
                     {
@@ -335,18 +338,21 @@ namespace VelraTix.Transfer
 
         private void AddToQueueUsingUIThread(TransferObject transferObject)
         {
-            lock (Queue)
+            if (InvokeQueueChangesOnUIThread)
             {
-                if (InvokeQueueChangesOnUIThread)
+                // The lock is taken on the UI thread, inside Invoke: a thread that held it while
+                // waiting for Invoke would block a UI thread waiting for the lock, and both hang.
+                dispatcher.Invoke(() =>
                 {
-                    // Invoke runs while this thread holds the lock on Queue. If the UI thread is
-                    // waiting on that same lock at this moment, both threads block.
-                    dispatcher.Invoke(() =>
+                    lock (Queue)
                     {
                         Queue.Add(transferObject);
-                    });
-                }
-                else
+                    }
+                });
+            }
+            else
+            {
+                lock (Queue)
                 {
                     Queue.Add(transferObject);
                 }
@@ -363,16 +369,20 @@ namespace VelraTix.Transfer
 
         private void RemoveFromQueueUsingUIThread(TransferObject transferObject)
         {
-            lock (Queue)
+            if (InvokeQueueChangesOnUIThread)
             {
-                if (InvokeQueueChangesOnUIThread)
+                // As in AddToQueueUsingUIThread, the lock is taken inside Invoke.
+                dispatcher.Invoke(() =>
                 {
-                    dispatcher.Invoke(() =>
+                    lock (Queue)
                     {
                         Queue.Remove(transferObject);
-                    });
-                }
-                else
+                    }
+                });
+            }
+            else
+            {
+                lock (Queue)
                 {
                     Queue.Remove(transferObject);
                 }

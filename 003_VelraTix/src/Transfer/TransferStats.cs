@@ -313,6 +313,7 @@ namespace VelraTix.Transfer
                 OnPropertyChanged("BytesRemainingToTransfer");
                 OnPropertyChanged("BytesRemainingToTransferFormatted");
                 OnPropertyChanged("PercentComplete");
+                OnPropertyChanged("ActualBytesTransferred");
                 // Each byte update refreshes LastUpdateTime, which in turn recalculates the
                 // duration, the rate and the time remaining.
                 LastUpdateTime = DateTime.UtcNow;
