@@ -43,7 +43,7 @@ namespace SpacesLib
                 {
                     var info = kv.Value;
                     // A malformed authUrl or redirectUri throws UriFormatException out of this
-                    // method, and the cache stays empty for the next call to fetch again.
+                    // method, and the cache stays null, so the next call fetches again.
                     var provider = new OAuthProvider(info.name, new Uri(info.authUrl), new Uri(info.redirectUri));
                     providers.Add(provider);
                 }
