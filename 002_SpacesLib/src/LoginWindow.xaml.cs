@@ -217,7 +217,8 @@ namespace SpacesLib
 
             if (Session.IsCastleEnabled)
             {
-                await tokenPageLoaded.Task;
+                // A web view that never came up loads no page, so that is not waited for.
+                if (webView.CoreWebView2 != null) await tokenPageLoaded.Task;
                 await GetCastleTokenAndLogin(email, password, 0, sender);
             }
             else
