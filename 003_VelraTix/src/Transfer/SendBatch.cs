@@ -41,7 +41,7 @@ namespace VelraTix.Transfer
         {
             get
             {
-                return String.Join(", ", Recipients.Select(email => email));
+                return String.Join(", ", Recipients);
             }
         }
 
@@ -245,8 +245,7 @@ namespace VelraTix.Transfer
                 {
                     try
                     {
-                        Space tmp = new Space(Subject, Message) {Status = "SEND"};
-                        Task<Space> createTask = Session.CurrentSession.CreateSpaceAsync(tmp);
+                        Task<Space> createTask = Session.CurrentSession.CreateSpaceAsync(new Space(Subject, Message) {Status = "SEND"});
                         createTask.Wait();
                         SendSpaceId = createTask.Result.SpaceId;
                         SendSpaceUrl = createTask.Result.Url;
@@ -422,7 +421,7 @@ namespace VelraTix.Transfer
                     // Runs only after every file has been uploaded. A failure here leaves the
                     // state at Finishing, so a retry only sends again.
                     Space.SendSpaceAsync(SendSpaceId, Recipients, ExpiresAt, AccessCode, VerifyRecipient, true, DownloadReceiptRequested, true).Wait();
-                    Logger.InfoFormat("Space \"{0}\" sent to {1}.", SendSpaceId, String.Join(", ", Recipients.Select(e => e)).Trim());
+                    Logger.InfoFormat("Space \"{0}\" sent to {1}.", SendSpaceId, String.Join(", ", Recipients).Trim());
                 }
                 catch (Exception sse)
                 {
