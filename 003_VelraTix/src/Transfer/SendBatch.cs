@@ -136,7 +136,7 @@ namespace VelraTix.Transfer
         /// feed TransferStats through HandlePropertyChanged.
         /// </summary>
         [OnDeserialized]
-        public void SendBatchFileSerializationInitialize(StreamingContext context)
+        public void SendBatchSerializationInitialize(StreamingContext context)
         {
             TransferObjectSerializationInitialize(context);
 
@@ -148,7 +148,7 @@ namespace VelraTix.Transfer
 
         public SendBatch() : base()
         {
-            SendBatchFileSerializationInitialize(new StreamingContext());
+            SendBatchSerializationInitialize(new StreamingContext());
         }
 
         public SendBatch(string spaceIdToForward, string subject, string message,

@@ -282,9 +282,9 @@ namespace VelraTix.Transfer
 
                     if (ErrorOccurred != null)
                     {
-                        string tmp = $"Pausing transfer of \"{currentTransferObject.Name}\" due to an exception." +
+                        string errorMessage = $"Pausing transfer of \"{currentTransferObject.Name}\" due to an exception." +
                             $"\n{e.Message}\nSee log for more details.\n\nPlease resume to retry.";
-                        ErrorOccurred(this, new TransferManagerErrorEventArgs(currentTransferObject, tmp));
+                        ErrorOccurred(this, new TransferManagerErrorEventArgs(currentTransferObject, errorMessage));
                     }
                 }
                 finally

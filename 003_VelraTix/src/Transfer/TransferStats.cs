@@ -248,10 +248,10 @@ namespace VelraTix.Transfer
                 // cached string.
                 if ((long)(now - _lastDetailedStatusUpdate).TotalSeconds >= SecondsBetweenDetailedStatusUpdate)
                 {
-                    string tmp;
+                    string detailedStatus;
                     if (_transferType == TransferType.DownloadFile)
                     {
-                        tmp = Status + "; " +
+                        detailedStatus = Status + "; " +
                                     $"File {FileNumber} of {TotalFiles}; " +
                                     $"{PercentComplete}% Completed; "+
                                     $"{BytesTransferredFormatted} of {TotalBytesToTransferFormatted}; " +
@@ -260,7 +260,7 @@ namespace VelraTix.Transfer
                     }
                     else if (Status == "Uploading")
                     {
-                        tmp = Status + "; " +
+                        detailedStatus = Status + "; " +
                             $"File {FileNumber} of {TotalFiles}; " +
                             $"{PercentComplete}% Completed; " +
                             $"{ActualBytesTransferredFormatted} of {TotalBytesToTransferFormatted}; " +
@@ -269,11 +269,11 @@ namespace VelraTix.Transfer
                     }
                     else
                     {
-                        tmp = Status;
+                        detailedStatus = Status;
                     }
 
                     _lastDetailedStatusUpdate = now;
-                    SetField(ref _detailedStatus, tmp, "DetailedStatus");
+                    SetField(ref _detailedStatus, detailedStatus, "DetailedStatus");
                 }
 
                 return _detailedStatus;
