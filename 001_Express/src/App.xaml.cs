@@ -119,8 +119,7 @@ namespace Express
             }
             catch (Exception ex)
             {
-                string msg = string.Format("Error in Application_Startup");
-                Logger.Error(msg, ex);
+                Logger.Error("Error in Application_Startup", ex);
 
                 MessageBox.Show("Melbelix Express is experiencing a technical issue and we are working on fixing it. Please try opening the application later.", "Technical issue", MessageBoxButton.OK, MessageBoxImage.Stop);
                 Current.Shutdown();

@@ -23,10 +23,10 @@ namespace Express
 
 		/// <summary>
 		/// Returns a new list on each read, so callers can change it without touching the displayed
-		/// items. Cast throws if an item is not an UploadFile, as AddUploadedFile can add one.
+		/// items. The UploadedFile items that AddUploadedFile adds are UploadFiles too.
 		/// </summary>
 		public List<UploadFile> Files =>
-			new List<UploadFile>(lstFiles.Items.Cast<UploadFile>().Select(file => file));
+			new List<UploadFile>(lstFiles.Items.Cast<UploadFile>());
 
 		/// <inheritdoc />
 		public FileList()

@@ -570,7 +570,7 @@ namespace Express
 			{
 				string[] emails = txtEmail.Text.Split(delimiters);
 				emails[emails.Length - 1] = e.AddedItems[0].ToString();
-				txtEmail.Text = string.Join("; ", emails.Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c)) + "; ";
+				txtEmail.Text = string.Join("; ", emails.Where(c => !string.IsNullOrWhiteSpace(c))) + "; ";
 				lstSuggestions.Visibility = Visibility.Hidden;
 			}
 		}
