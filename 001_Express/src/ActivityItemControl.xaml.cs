@@ -22,7 +22,7 @@ namespace Express
         public static string spaceIdToDelete = null;
 
         private ShareModel _shareModel;
-        private Func<bool, Task> _updateParentAsycn;
+        private Func<bool, Task> _updateParentAsync;
 
         public Share SelectedShare
         {
@@ -35,7 +35,7 @@ namespace Express
         /// </summary>
         public void SetupData(Share share, Func<bool, Task> updateParentAsync)
         {
-            _updateParentAsycn = updateParentAsync;
+            _updateParentAsync = updateParentAsync;
             if (_shareModel == null)
             {
                 _shareModel = new ShareModel();
@@ -171,7 +171,7 @@ namespace Express
                    
                     spaceIdToDelete = _shareModel.Share.space.SpaceId;
                     await _shareModel.Share.space.DeleteAsync();
-                    await _updateParentAsycn(false);
+                    await _updateParentAsync(false);
                     spaceIdToDelete = null;
                 }
             }
