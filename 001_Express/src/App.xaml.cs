@@ -105,7 +105,7 @@ namespace Express
                 {
                     updateAlert = MessageBox.Show(ErrorMessageHelper.RECOMMENDED_UPDATE, "Update Recommended", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk);
                 }
-                if (updateAlert.ToString() == "OK")
+                if (updateAlert == MessageBoxResult.OK)
                 {
                     System.Diagnostics.Process.Start(Session.url);
                 }

@@ -77,8 +77,8 @@ namespace Express
 			if (Session.CurrentSession.Entitlements.SendExpiration)
 			{
 				int sendExpirationPolicy = Policies.GetSendExpirationPolicy();
-				// -1 means no expiration policy, so the user may choose.
-				if (sendExpirationPolicy == -1)
+				// With no expiration policy the user may choose.
+				if (sendExpirationPolicy == Policies.NoExpirationPolicy)
 				{
 					cmbExpiration.IsEnabled = true;
 				}
