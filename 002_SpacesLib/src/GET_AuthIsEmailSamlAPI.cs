@@ -27,8 +27,7 @@ namespace SpacesLib
 
         protected async override Task ExecuteRequestAsync()
         {
-            var response = await this.RestClient.ExecuteTaskAsync<bool>(this.Request).ConfigureAwait(false);
-            this.response = response;
+            this.response = await this.RestClient.ExecuteTaskAsync<bool>(this.Request).ConfigureAwait(false);
         }
     }
 }

@@ -28,8 +28,7 @@ namespace SpacesLib
 
         protected async override Task ExecuteRequestAsync()
         {
-            var response = await this.RestClient.ExecuteTaskAsync<Dictionary<string, string>>(this.Request).ConfigureAwait(false);
-            this.response = response;
+            this.response = await this.RestClient.ExecuteTaskAsync<Dictionary<string, string>>(this.Request).ConfigureAwait(false);
         }
     }
 }

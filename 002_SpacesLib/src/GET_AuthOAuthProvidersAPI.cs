@@ -33,8 +33,7 @@ namespace SpacesLib
 
         protected async override Task ExecuteRequestAsync()
         {
-            var result = await RestClient.ExecuteTaskAsync<Dictionary<string, OAuthProviderInfo>>(this.Request).ConfigureAwait(false);
-            response = result;
+            response = await RestClient.ExecuteTaskAsync<Dictionary<string, OAuthProviderInfo>>(this.Request).ConfigureAwait(false);
         }
     }
 }

@@ -37,8 +37,7 @@ namespace SpacesLib
 
         protected async override Task ExecuteRequestAsync()
         {
-            var response = await RestClient.ExecuteTaskAsync<LoginResponse>(this.Request).ConfigureAwait(false);
-            this.response = response;
+            this.response = await RestClient.ExecuteTaskAsync<LoginResponse>(this.Request).ConfigureAwait(false);
         }
     }
 }

@@ -28,8 +28,7 @@ namespace SpacesLib
 
         protected async override Task ExecuteRequestAsync()
         {
-            var result = await RestClient.ExecuteTaskAsync<BrandingResponse>(this.Request).ConfigureAwait(false);
-            response = result;
+            response = await RestClient.ExecuteTaskAsync<BrandingResponse>(this.Request).ConfigureAwait(false);
         }
     }
 }

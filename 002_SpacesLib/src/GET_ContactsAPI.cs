@@ -26,8 +26,7 @@ namespace SpacesLib
 
         protected override async Task ExecuteRequestAsync()
         {
-            var response = await this.RestClient.ExecuteTaskAsync<List<Contact>>(this.Request).ConfigureAwait(false);
-            this.response = response;
+            this.response = await this.RestClient.ExecuteTaskAsync<List<Contact>>(this.Request).ConfigureAwait(false);
         }
     }
 }

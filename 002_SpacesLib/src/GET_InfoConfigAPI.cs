@@ -29,8 +29,7 @@ namespace SpacesLib
 
         protected async override Task ExecuteRequestAsync()
         {
-            var response = await RestClient.ExecuteTaskAsync<InfoConfigResponse>(this.Request).ConfigureAwait(false);
-            this.response = response;
+            this.response = await RestClient.ExecuteTaskAsync<InfoConfigResponse>(this.Request).ConfigureAwait(false);
         }
     }
 }

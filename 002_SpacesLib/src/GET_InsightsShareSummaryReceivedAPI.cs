@@ -41,8 +41,7 @@ namespace SpacesLib
 
         protected override async Task ExecuteRequestAsync()
         {
-            var result = await this.RestClient.ExecuteTaskAsync<List<ShareResponse.Share>>(this.Request).ConfigureAwait(false);
-            this.response = result;
+            this.response = await this.RestClient.ExecuteTaskAsync<List<ShareResponse.Share>>(this.Request).ConfigureAwait(false);
         }
     }
 }

@@ -28,8 +28,7 @@ namespace SpacesLib
 
         protected async override Task ExecuteRequestAsync()
         {
-            var response = await RestClient.ExecuteTaskAsync<SubscriptionResponse>(this.Request).ConfigureAwait(false);
-            this.response = response;
+            this.response = await RestClient.ExecuteTaskAsync<SubscriptionResponse>(this.Request).ConfigureAwait(false);
         }
     }
 }

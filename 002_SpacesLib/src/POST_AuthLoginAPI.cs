@@ -34,8 +34,7 @@ namespace SpacesLib
 
         protected async override Task ExecuteRequestAsync()
         {
-            var result = await this.RestClient.ExecuteTaskAsync<LoginResponse>(this.Request).ConfigureAwait(false);
-            this.response = result;
+            this.response = await this.RestClient.ExecuteTaskAsync<LoginResponse>(this.Request).ConfigureAwait(false);
         }
     }
 }

@@ -35,8 +35,7 @@ namespace SpacesLib
 
         protected async override Task ExecuteRequestAsync()
         {
-            var result = await this.RestClient.ExecuteTaskAsync<LoginResponse>(this.Request).ConfigureAwait(false);
-            response = result;
+            response = await this.RestClient.ExecuteTaskAsync<LoginResponse>(this.Request).ConfigureAwait(false);
         }
     }
 }

@@ -29,8 +29,7 @@ namespace SpacesLib
 
         protected async override Task ExecuteRequestAsync()
         {
-            var result = await this.RestClient.ExecuteTaskAsync<Space>(this.Request).ConfigureAwait(false);
-            this.response = result;
+            this.response = await this.RestClient.ExecuteTaskAsync<Space>(this.Request).ConfigureAwait(false);
         }
     }
 }

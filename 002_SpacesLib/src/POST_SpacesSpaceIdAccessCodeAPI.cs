@@ -25,8 +25,7 @@ namespace SpacesLib
     
         protected async override Task ExecuteRequestAsync()
         {
-            var response = await this.RestClient.ExecuteTaskAsync(this.Request).ConfigureAwait(false);
-            this.response = response;
+            this.response = await this.RestClient.ExecuteTaskAsync(this.Request).ConfigureAwait(false);
         }
     }
 }

@@ -110,8 +110,7 @@ namespace SpacesLib
 
             // ConfigureAwait(true) resumes on the caller's context so the change notification
             // reaches bound WPF views on the UI thread.
-            var list = await FilesystemResource.GetSpaceFilesAsync(SpaceId).ConfigureAwait(true);
-            Files = list;
+            Files = await FilesystemResource.GetSpaceFilesAsync(SpaceId).ConfigureAwait(true);
 
             Logger.DebugFormat("Retrieved SpaceFiles for Space \"{0}\".", Name);
 
@@ -123,8 +122,7 @@ namespace SpacesLib
             Logger.DebugFormat("Retrieving Preview for Space \"{0}\"...", Name);
 
             // Resumes on the caller's context for the same reason as the file fetch.
-            var preview = await FilePreviewResource.GetSpacePreviewAsync(SpaceId).ConfigureAwait(true);
-            Preview = preview;
+            Preview = await FilePreviewResource.GetSpacePreviewAsync(SpaceId).ConfigureAwait(true);
 
             Logger.DebugFormat("Retrieved Preview for Space \"{0}\".", Name);
 

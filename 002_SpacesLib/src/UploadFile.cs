@@ -99,10 +99,9 @@ namespace SpacesLib
 
             try
             {
-                SpaceFile spaceFile = await UploadResource.UploadResumableSpacePostAsync(spaceId, this)
+                SpaceFile = await UploadResource.UploadResumableSpacePostAsync(spaceId, this)
                     .ConfigureAwait(continueOnCapturedContext: false);
 
-                SpaceFile = spaceFile;
                 // A returned file clears ShouldAbort, so the object can be uploaded again. Errors
                 // are logged and rethrown with the path and space in the message.
                 if (SpaceFile != null)
@@ -125,10 +124,9 @@ namespace SpacesLib
 
             try
             {
-                SpaceFile spaceFile = await UploadResource.UploadResumableSpacePostByFileIdAsync(spaceId, fileId, this)
+                SpaceFile = await UploadResource.UploadResumableSpacePostByFileIdAsync(spaceId, fileId, this)
                     .ConfigureAwait(continueOnCapturedContext: false);
 
-                SpaceFile = spaceFile;
                 if (SpaceFile != null)
                 {
                     ShouldAbort = false;
