@@ -127,7 +127,7 @@ namespace SpacesLib
         /// </summary>
         public async Task<bool> ExecuteAsync(int attempts = 3)
         {
-            LoggingManager.RESTRequest((IRestRequest)Request, RestClient);
+            LoggingManager.RESTRequest(Request, RestClient);
 
             int attempt = 1;
             while (true)
@@ -136,7 +136,7 @@ namespace SpacesLib
                 {
                     await ExecuteRequestAsync().ConfigureAwait(false);
 
-                    LoggingManager.RESTResponse((IRestResponse)Response);
+                    LoggingManager.RESTResponse(Response);
 
                     if (IsResponseSuccess)
                     {

@@ -21,7 +21,7 @@ namespace SpacesLib
         public GET_InfoConfigAPI()
         {
             Request = new RestRequest(Method.GET);
-            Request.Resource = string.Format(ResourceURL);
+            Request.Resource = ResourceURL;
             // Sets the header on the request itself as well as on the client, so it is sent even
             // if the client's default changes.
             Request.AddHeader("User-Agent", UserAgent);
