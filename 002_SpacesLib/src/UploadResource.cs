@@ -162,22 +162,22 @@ namespace SpacesLib
                             // The error body holds a nested JSON string in errorMessage, so it is
                             // parsed twice to get the type. An empty body, or any other, such as a
                             // proxy's error page, leaves the type unknown and the chunk is retried.
-                            FileUploadLimit.FileSize viewErrorText = null;
+                            FileUploadLimit.FileSize fileSizeError = null;
                             try
                             {
                                 FileUploadLimit fileUploadLimit = JsonConvert.DeserializeObject<FileUploadLimit>(content);
-                                string erroMesssage = fileUploadLimit?.errorMessage;
-                                viewErrorText = JsonConvert.DeserializeObject<FileUploadLimit.FileSize>(erroMesssage ?? string.Empty);
+                                string errorMessage = fileUploadLimit?.errorMessage;
+                                fileSizeError = JsonConvert.DeserializeObject<FileUploadLimit.FileSize>(errorMessage ?? string.Empty);
                             }
                             catch (JsonException)
                             {
                             }
                             // Size-limit errors are not retried and are raised straight away.
-                            if (viewErrorText?.type == "FILE_SIZE_EXCEEDED")
+                            if (fileSizeError?.type == "FILE_SIZE_EXCEEDED")
                             {
                                 // Whole-GB division rounds down; for example, 5368709120 bytes
                                 // gives 5 GB.
-                                long size = long.Parse(viewErrorText.fileSizeLimit) / BYTES_IN_GB;
+                                long size = long.Parse(fileSizeError.fileSizeLimit) / BYTES_IN_GB;
                                 ErrorMessageHelper.EXCEPTION_UPLOAD = uploadString = "Upload size exceeds maximum " + Convert.ToString(size) + " GB limit.\nPlease reduce the upload file size to " + Convert.ToString(size) + " GB or less.";
                                 // InvalidOperationException is caught below and rethrown with
                                 // its message.
