@@ -313,12 +313,11 @@ namespace SpacesLib
         /// </summary>
         private async Task<bool> IsValidSamlEmail()
         {
-            bool retorno = false;
             HideErrorLabels();
 
             string email = txtEmail.Text;
             if (email.Length == 0)
-                return retorno;
+                return false;
 
             bool validEmail = EmailHelper.IsValid(email);
             if (validEmail)
@@ -328,11 +327,10 @@ namespace SpacesLib
 
             if (!validEmail)
             {
-                return retorno;
+                return false;
             }
 
-            retorno = true;
-            return retorno;
+            return true;
         }
 
         private void LaunchSamlLoginWindow()
