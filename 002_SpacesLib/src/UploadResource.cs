@@ -20,7 +20,7 @@ namespace SpacesLib
         //
 
 
-        private const int MIN_CHUNK_SIZE = 5242880;     //  5 MB (2^23)
+        private const int MIN_CHUNK_SIZE = 5242880;     //  5 MB (5 × 2^20)
         /// <summary>
         /// With 5 MB chunks, files up to 10000 × 5 MB (about 52.4 GB) keep the minimum chunk size.
         /// </summary>

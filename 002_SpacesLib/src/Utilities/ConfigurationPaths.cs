@@ -22,17 +22,17 @@ namespace SpacesLib.Utilities
         public const string ProxyConfigurationFileName = "proxy.json";
 
         /// <summary>
-        /// Company ProgramData path (e.g %ProgramData%\Hightail).
+        /// Company ProgramData path (e.g %ProgramData%\Melbelix).
         /// </summary>
         public static readonly string CompanyApplicationData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), CompanyName);
         
         /// <summary>
-        /// Express ApplicationData path (e.g %ProgramData%\Hightail\Express).
+        /// Express ApplicationData path (e.g %ProgramData%\Melbelix\Express).
         /// </summary>
         public static readonly string ExpressApplicationData = Path.Combine(CompanyApplicationData, ExpressApplicationName);
 
         /// <summary>
-        /// Express ProxyConfigurationFile file path (e.g %ProgramData%\Hightail\Express\proxy.json).
+        /// Express ProxyConfigurationFile file path (e.g %ProgramData%\Melbelix\Express\proxy.json).
         /// </summary>
         public static readonly string ExpressProxyConfigurationFile = Path.Combine(ExpressApplicationData, ProxyConfigurationFileName);
     }
