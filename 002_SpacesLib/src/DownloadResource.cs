@@ -44,8 +44,7 @@ namespace SpacesLib
 
                 try
                 {
-                    WebResponse webResponse = await request.GetResponseAsync();
-                    response = (HttpWebResponse)webResponse;
+                    response = (HttpWebResponse)await request.GetResponseAsync();
 
                     LoggingManager.RESTResponse(response, false);
 

@@ -59,11 +59,9 @@ namespace SpacesLib
         {
             var providers = await GetOAuthProvidersAsync().ConfigureAwait(false);
             if (providers == null) return null;
-            var oauthProvider = providers
+            return providers
                 .Where(info => info.Name.ToLower() == provider)
                 .FirstOrDefault();
-
-            return oauthProvider;
         }
 
         public OAuthProvider()
