@@ -111,10 +111,10 @@ namespace SpacesLib
                     // even after a full download.
                     if (spaceFile.BytesDownloaded != response.ContentLength)
                     {
-                        string exception = string.Format("Only downloaded {0:N0} of {1:N0} bytes.", spaceFile.BytesDownloaded, response.ContentLength);
+                        string msg = string.Format("Only downloaded {0:N0} of {1:N0} bytes.", spaceFile.BytesDownloaded, response.ContentLength);
 
-                        Logger.Error(exception);
-                        throw new Exception(exception);
+                        Logger.Error(msg);
+                        throw new Exception(msg);
                     }
                 }
             }

@@ -217,9 +217,9 @@ namespace SpacesLib
             }
             catch (Exception ex)
             {
-                string exception = string.Format("Exception uploading file \"{0}\".", uploadFile.Path);
-                Logger.Error(exception, ex);
-                throw new Exception(exception, ex);
+                string msg = string.Format("Exception uploading file \"{0}\".", uploadFile.Path);
+                Logger.Error(msg, ex);
+                throw new Exception(msg, ex);
             }
         }
     }

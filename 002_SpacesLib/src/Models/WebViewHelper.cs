@@ -25,10 +25,10 @@ namespace SpacesLib.Models
                 // The user data folder sits under the temp path, named after the executing
                 // assembly, so every caller of this assembly shares one browser cache; a null
                 // browser folder uses the installed runtime.
-                CoreWebView2Environment eh = await CoreWebView2Environment.CreateAsync(null, strBaseFolder);
+                CoreWebView2Environment environment = await CoreWebView2Environment.CreateAsync(null, strBaseFolder);
                 // Hiding and navigating wait until the core is ready; exceptions in either are
                 // caught and only their message is written to the console.
-                await webView.EnsureCoreWebView2Async(eh);
+                await webView.EnsureCoreWebView2Async(environment);
                 if (!visible)
                 {
                     webView.Visibility = Visibility.Collapsed;
