@@ -421,7 +421,7 @@ namespace VelraTix.Transfer
                     // Runs only after every file has been uploaded. A failure here leaves the
                     // state at Finishing, so a retry only sends again.
                     Space.SendSpaceAsync(SendSpaceId, Recipients, ExpiresAt, AccessCode, VerifyRecipient, true, DownloadReceiptRequested, true).Wait();
-                    Logger.InfoFormat("Space \"{0}\" sent to {1}.", SendSpaceId, String.Join(", ", Recipients).Trim());
+                    Logger.InfoFormat("Space \"{0}\" sent to {1}.", SendSpaceId, RecipientsText.Trim());
                 }
                 catch (Exception sse)
                 {
